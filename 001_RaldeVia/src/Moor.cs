@@ -1,0 +1,22 @@
+using System.ServiceProcess;
+using System.Windows.Forms;
+using RaldeVia.Protocol;
+
+namespace RaldeVia
+{
+    internal enum ThemeMode { System, Light, Dark }
+
+    /// <summary>Состояние установки обслуживающей службы.</summary>
+    internal enum ServiceState : byte
+    {
+        /// <summary>
+        /// Values are 0 to 3 in declaration order, so inserting a member shifts the ones after it.
+        /// </summary>
+        NotInstalled,   // файла нет
+        Stopped,        // есть, не запущена
+        NoHelper,       // запущена, но не отвечает
+        Running,        // запущена и отвечает
+    }
+
+    internal enum ButtonKind { Primary, Secondary, Neutral, Danger }
+}
