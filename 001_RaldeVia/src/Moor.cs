@@ -18,5 +18,5 @@ namespace RaldeVia
         Running,        // запущена и отвечает
     }
 
-    internal enum ButtonKind { Primary, Secondary, Neutral, Danger }
+    internal enum ButtonKind { Primary, Secondary, Neutral, Danger, Ghost }
 }
