@@ -9,27 +9,32 @@ using Xunit;
 
 namespace RaldeVia.Tests
 {
-    // The whole screen is compared, so no other test may draw on it meanwhile.
-    [CollectionDefinition("Screen", DisableParallelization = true)]
-    public class ScreenCollection { }
-
     // The host's capture as it runs here: BitBlt of the screen DC (the X screen through the Windows
     // API stand-in), tile comparison, PNG/JPEG blocks.
-    [Collection("Screen")]
+    // Windows live on the host fixture's UI thread: Mono's X11 driver stalls with forms on two threads.
+    [Collection("host")]
     public class ScreenCapturerTests
     {
+        private readonly HostFixture _host;
+        public ScreenCapturerTests(HostFixture host) { _host = host; }
+
         // Two 64x64 tiles of the capture grid: tiles (5,3) and (6,3).
         private static readonly Rectangle Place = new Rectangle(320, 192, 128, 64);
 
         [Fact]
         public void ShownPictureComesBackAndUnchangedScreenGivesNoBlocks()
         {
-            using (Form form = new Form { FormBorderStyle = FormBorderStyle.None, StartPosition = FormStartPosition.Manual, Bounds = Place, TopMost = true, ShowInTaskbar = false, BackColor = Color.Red })
-            using (Panel right = new Panel { Dock = DockStyle.Right, Width = 64, BackColor = Color.Blue })
-            using (ScreenCapturer capturer = new ScreenCapturer(Screen.PrimaryScreen.Bounds))
+            Form form = null;
+            Panel right = null;
+            _host.OnUi(() =>
             {
+                form = new Form { FormBorderStyle = FormBorderStyle.None, StartPosition = FormStartPosition.Manual, Bounds = Place, TopMost = true, ShowInTaskbar = false, BackColor = Color.Red };
+                right = new Panel { Dock = DockStyle.Right, Width = 64, BackColor = Color.Blue };
                 form.Controls.Add(right);
                 form.Show();
+            });
+            using (ScreenCapturer capturer = new ScreenCapturer(Screen.PrimaryScreen.Bounds))
+            {
                 WaitFor(Place.X + 10, Place.Y + 10, Color.Red);
 
                 // The first frame is the whole screen, as one JPEG block.
@@ -40,8 +45,7 @@ namespace RaldeVia.Tests
 
                 // Swapped colours: the two tiles come back as one lossless block (windows that other
                 // tests left open may add blocks of their own elsewhere).
-                form.BackColor = Color.Blue;
-                right.BackColor = Color.Lime;
+                _host.OnUi(() => { form.BackColor = Color.Blue; right.BackColor = Color.Lime; });
                 WaitFor(Place.X + 100, Place.Y + 10, Color.Lime);
                 List<EncodedRect> change = capturer.Capture(false, 80);
                 Assert.Contains(change, b => new Rectangle(b.X, b.Y, b.W, b.H) == Place && b.Codec == 2);
@@ -49,6 +53,7 @@ namespace RaldeVia.Tests
                 Assert.Equal(Color.Lime.ToArgb(), At(change, Place.Right - 1, Place.Y).ToArgb());
                 Settle(capturer);
             }
+            _host.OnUi(() => form.Close());
         }
 
         // The colour of screen pixel (x, y) in the decoded blocks.
@@ -87,7 +92,6 @@ namespace RaldeVia.Tests
             using (ScreenCapturer probe = new ScreenCapturer(new Rectangle(x, y, 1, 1)))
                 while (true)
                 {
-                    Application.DoEvents();
                     if (At(probe.Capture(true, 80), 0, 0).ToArgb() == colour.ToArgb()) return;
                     Assert.True(sw.ElapsedMilliseconds < 10000, "the picture did not appear on the screen");
                     Thread.Sleep(30);

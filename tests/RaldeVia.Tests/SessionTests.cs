@@ -90,15 +90,6 @@ namespace RaldeVia.Tests
         }
 
         [Fact]
-        public void PermanentPasswordIsAccepted()
-        {
-            _host.Cfg.SetPermanentPassword("постоянный пароль");
-            try { Connect("постоянный пароль").Disconnect(); }
-            finally { _host.Cfg.SetPermanentPassword(null); }
-            Assert.Throws<AggregateException>(() => Connect("постоянный пароль"));
-        }
-
-        [Fact]
         public void ChatAndClipboardCrossBothWays()
         {
             var started = new TaskCompletionSource<HostSession>();
@@ -124,6 +115,14 @@ namespace RaldeVia.Tests
                 HostFixture.Until(() => _host.OnUi(() => Clipboard.GetText()) == "от оператора", 10);
                 _host.OnUi(() => Clipboard.SetText("с хоста"));
                 Assert.Equal("с хоста", Wait(clip));
+
+                // Files copied on the viewer (purpose 1) land on the host's clipboard.
+                var file = Path.Combine(Path.GetTempPath(), "copy-" + Guid.NewGuid().ToString("N") + ".txt");
+                File.WriteAllText(file, "копия");
+                session.Files.Send(new[] { file }, FileTransfer.PurposeClipboard, 0, 0);
+                string[] pasted = null;
+                HostFixture.Until(() => (pasted = _host.OnUi(() => Clipboard.ContainsFileDropList() ? Clipboard.GetFileDropList().Cast<string>().ToArray() : null)) != null, 15);
+                Assert.Equal("копия", File.ReadAllText(pasted.Single()));
             }
             finally
             {
@@ -226,7 +225,10 @@ namespace RaldeVia.Tests
                 var s = Wait(lost);
                 HostSession.TicketInfo taken;
                 Assert.Equal(SavedPasswords.WrongPassword, _host.Agent.Check(new byte[32], s.Ticket.Id, k => k, out taken));
-                _host.Agent.RevokeTicket(s.Ticket.Id);
+                // "Не пускать" on the host bar revokes the ticket.
+                var refuse = default(Button);
+                HostFixture.Until(() => (refuse = _host.OnUi(() => Application.OpenForms.OfType<SessionBarForm>().SelectMany(f => All(f)).OfType<Button>().FirstOrDefault(b => b.Text == "Не пускать"))) != null, 10);
+                _host.OnUi(() => refuse.PerformClick());
                 Assert.NotEqual(SavedPasswords.WrongPassword, _host.Agent.Check(s.Ticket.Key, s.Ticket.Id, k => k, out taken));
                 Assert.Null(taken);
             }

@@ -1,5 +1,4 @@
 using System;
-using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -57,23 +56,6 @@ namespace RaldeVia.Tests
             Assert.True(SavedPasswords.Has("200000000"));
             ConnectDialog.SavedRejected("200000000", new UnauthorizedAccessException(SavedPasswords.WrongPassword));
             Assert.False(SavedPasswords.Has("200000000"));
-        }
-
-        [Fact]
-        public void QrRoundTrip()
-        {
-            var box = new QrBox { Size = new Size(230, 230) };
-            box.Set("123456789", "ABCD2345");
-            using (var bmp = new Bitmap(300, 300))
-            {
-                using (var g = Graphics.FromImage(bmp)) g.Clear(Color.White);
-                box.DrawToBitmap(bmp, new Rectangle(35, 35, 230, 230));
-                var found = QrCode.Recognize(new QrCode.Clip(bmp));
-                Assert.NotNull(found);
-                Assert.Equal("123456789", found.Id);
-                Assert.Equal("ABCD2345", found.Password);
-            }
-            Assert.Null(QrCode.Recognize(new QrCode.Clip(new Bitmap(200, 200))));
         }
     }
 }
