@@ -36,7 +36,8 @@ namespace RaldeVia
         private readonly PacketStream _ps;
         private volatile bool _ended, _byViewer, _byHost, _force, _secure;
         private volatile int _monitor = Array.IndexOf(Screen.AllScreens, Screen.PrimaryScreen);
-        private Rectangle _bounds;
+        private Rectangle _bounds;                     // под _boundsLock: пишет поток захвата, читает ввод
+        private readonly object _boundsLock = new object();
         private Point _pointer;
         private int _inFlight;
         private readonly AutoResetEvent _acked = new AutoResetEvent(false);
@@ -240,7 +241,7 @@ namespace RaldeVia
                         if (cap != null) cap.Dispose();
                         shown = _monitor;
                         var bounds = shown < 0 ? SystemInformation.VirtualScreen : Screen.AllScreens[Math.Min(shown, Screen.AllScreens.Length - 1)].Bounds;
-                        lock (_keys) _bounds = bounds;
+                        lock (_boundsLock) _bounds = bounds;
                         cap = new ScreenCapturer(bounds);
                     }
                     // Pacing: at most two frames unacknowledged, and nothing while the link is backed up.
@@ -347,7 +348,7 @@ namespace RaldeVia
         private void Mouse(uint flags, int x, int y, int data)
         {
             Rectangle b;
-            lock (_keys) b = _bounds;
+            lock (_boundsLock) b = _bounds;
             var vs = SystemInformation.VirtualScreen;
             _pointer = new Point(b.X + x, b.Y + y);
             Inject(new Native.INPUT { type = Native.INPUT_MOUSE, u = new Native.InputUnion { mi = new Native.MOUSEINPUT
