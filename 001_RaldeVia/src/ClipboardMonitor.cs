@@ -32,7 +32,7 @@ namespace RaldeVia
     /// what PostWrite put there is remembered and not reported back, so two PCs never echo a copy.
     /// The clipboard is polled, which works the same with and without clipboard notifications.
     /// </summary>
-    internal sealed class ClipboardMonitor : IDisposable
+    internal sealed class ClipboardMonitor
     {
         private readonly SynchronizationContext _ui;
         private readonly System.Windows.Forms.Timer _poll = new System.Windows.Forms.Timer { Interval = 500 };
@@ -67,25 +67,26 @@ namespace RaldeVia
         {
             try
             {
+                // What the Get calls give counts: under Mono the Contains calls say yes to another program's text.
                 var data = new ClipData();
-                if (Clipboard.ContainsFileDropList())
+                var list = Clipboard.ContainsFileDropList() ? Clipboard.GetFileDropList() : null;
+                var img = list == null && Clipboard.ContainsImage() ? Clipboard.GetImage() : null;
+                if (list != null)
                 {
-                    var list = Clipboard.GetFileDropList();
                     data.Files = new string[list.Count];
                     list.CopyTo(data.Files, 0);
                 }
-                else if (Clipboard.ContainsImage())
+                else if (img != null)
                 {
-                    using (var img = Clipboard.GetImage())
-                    using (var ms = new MemoryStream())
-                    {
-                        if (img != null) { img.Save(ms, ImageFormat.Png); data.Png = ms.ToArray(); }
-                    }
+                    using (img)
+                    using (var ms = new MemoryStream()) { img.Save(ms, ImageFormat.Png); data.Png = ms.ToArray(); }
                 }
                 else if (Clipboard.ContainsText()) data.Text = Clipboard.GetText();
                 return data;
             }
             catch (ExternalException) { return null; }
+            // Mono: после файлов из этой программы чужой текст читается как сериализованный объект.
+            catch (System.Runtime.Serialization.SerializationException) { return null; }
         }
 
         /// <summary>Положить в буфер данные с другого ПК; можно звать из любого потока.</summary>
@@ -106,12 +107,22 @@ namespace RaldeVia
                     }
                     else if (data.Png != null && data.Png.Length > 0)
                         using (var img = Image.FromStream(new MemoryStream(data.Png))) Clipboard.SetImage(img);
-                    else Clipboard.SetText(data.Text);
+                    else SetText(data.Text);
                 }
                 catch (ExternalException) { }
             }, null);
         }
 
-        public void Dispose() { _poll.Dispose(); }
+        /// <summary>
+        /// Текст в буфер без формата System.String: Mono помечает его сериализуемым и потом падает,
+        /// читая текст, скопированный другой программой.
+        /// </summary>
+        internal static void SetText(string text)
+        {
+            var d = new DataObject();
+            d.SetData(DataFormats.UnicodeText, false, text);
+            d.SetData(DataFormats.Text, false, text);
+            Clipboard.SetDataObject(d, true);
+        }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -113,7 +114,8 @@ namespace RaldeVia.Tests
 
                 session.SendClipboard(new ClipData { Text = "от оператора" });
                 HostFixture.Until(() => _host.OnUi(() => Clipboard.GetText()) == "от оператора", 10);
-                _host.OnUi(() => Clipboard.SetText("с хоста"));
+                // Text copied by another program on the host's display.
+                Process.Start(new ProcessStartInfo("sh", "-c \"printf 'с хоста' | xclip -selection clipboard -i >/dev/null 2>&1\"") { UseShellExecute = false }).WaitForExit();
                 Assert.Equal("с хоста", Wait(clip));
 
                 // Files copied on the viewer (purpose 1) land on the host's clipboard.
@@ -121,7 +123,7 @@ namespace RaldeVia.Tests
                 File.WriteAllText(file, "копия");
                 session.Files.Send(new[] { file }, FileTransfer.PurposeClipboard, 0, 0);
                 string[] pasted = null;
-                HostFixture.Until(() => (pasted = _host.OnUi(() => Clipboard.ContainsFileDropList() ? Clipboard.GetFileDropList().Cast<string>().ToArray() : null)) != null, 15);
+                HostFixture.Until(() => (pasted = _host.OnUi(() => Clipboard.GetFileDropList()?.Cast<string>().ToArray())) != null, 15);
                 Assert.Equal("копия", File.ReadAllText(pasted.Single()));
             }
             finally
