@@ -34,7 +34,7 @@ namespace RaldeVia
 
         private readonly HostAgent _agent;
         private readonly PacketStream _ps;
-        private volatile bool _ended, _byViewer, _byHost, _force, _secure;
+        private volatile bool _ended, _byViewer, _byHost, _secure;
         private volatile int _monitor = Array.IndexOf(Screen.AllScreens, Screen.PrimaryScreen);
         private Rectangle _bounds;                     // под _boundsLock: пишет поток захвата, читает ввод
         private readonly object _boundsLock = new object();
@@ -246,10 +246,8 @@ namespace RaldeVia
                     }
                     // Pacing: at most two frames unacknowledged, and nothing while the link is backed up.
                     if (Volatile.Read(ref _inFlight) >= MaxInFlight || _ps.QueuedBytes > MaxQueued) { _acked.WaitOne(100); continue; }
-                    bool force = _force;
-                    _force = false;
-                    var rects = cap.Capture(force, Quality);
-                    _secure = false;
+                    var rects = cap.Capture(false, Quality);
+                    bool secure = false;
                     if (rects != null) CaptureState("Захват экрана: рабочий стол " + cap.Width + "×" + cap.Height);
                     else
                     {
@@ -257,17 +255,18 @@ namespace RaldeVia
                         var pixels = SecureDesktop.Capture(cap.Bounds, out w, out h);
                         if (pixels != null && w == cap.Width && h == cap.Height)
                         {
-                            _secure = true;
-                            rects = cap.CaptureFrom(pixels, force, Quality);
+                            secure = true;
+                            rects = cap.CaptureFrom(pixels, false, Quality);
                             CaptureState("Захват экрана: защищённый рабочий стол через службу RaldeVia");
                         }
                         else
                         {
                             rects = cap.CapturePlaceholder("Экран сейчас недоступен",
-                                "Открыто окно UAC или экран блокировки, а служба RaldeVia не отвечает.", force, Quality);
+                                "Открыто окно UAC или экран блокировки, а служба RaldeVia не отвечает.", false, Quality);
                             CaptureState("Захват экрана не удался: показана заглушка");
                         }
                     }
+                    _secure = secure;
                     // A resting picture gets its JPEG blocks sent again in better quality.
                     if (rects.Count == 0 && cap.HasLossy && quiet.ElapsedMilliseconds > 700) rects = cap.Refine(RefineQuality);
                     if (rects.Count > 0)
