@@ -91,10 +91,6 @@ namespace RaldeVia
                     string bin = "\\\"" + ServiceExe + "\\\" " + ArgService;
                     Sc((status == null ? "create " : "config ") + HelperProtocol.ServiceName +
                        " binPath= \"" + bin + "\" start= auto obj= LocalSystem DisplayName= \"RaldeVia UAC\"");
-                    Sc("description " + HelperProtocol.ServiceName +
-                       " \"Показывает RaldeVia окно UAC и экран блокировки, передаёт Ctrl+Alt+Del\"");
-                    // Restart after a crash: three times, 5 seconds apart; the count resets after a day.
-                    Sc("failure " + HelperProtocol.ServiceName + " reset= 86400 actions= restart/5000/restart/5000/restart/5000");
                     AllowSoftwareSas();
                 }
                 using (var sc = new ServiceController(HelperProtocol.ServiceName))

@@ -24,7 +24,6 @@ namespace RaldeVia
         public sealed class Reached : IDisposable
         {
             internal PacketStream Stream;
-            internal string Id;
             internal int RoundTrip;
 
             internal PacketStream Take()
@@ -60,7 +59,7 @@ namespace RaldeVia
         public string HostName { get; private set; }
         public FileTransfer Files { get; private set; }
         public long ReceivedBytes { get { return Interlocked.Read(ref _received); } }
-        /// <summary>Миллисекунды до хоста и обратно; -1 — ещё не измерено.</summary>
+        /// <summary>Миллисекунды до хоста и обратно: сначала по пробе, затем по эхо-ответам.</summary>
         public int RoundTrip { get; private set; }
 
         public event Action<int, int, List<FrameRect>> Frame;
@@ -106,7 +105,7 @@ namespace RaldeVia
                 using (var w = new PacketWriter(Msg.Echo)) { w.Write(clock.ElapsedTicks); await ps.SendAsync(w.ToPacket()).ConfigureAwait(false); }
                 var reply = await ps.ReceiveAsync(ReplyTimeout).ConfigureAwait(false);
                 if (reply.Type != Msg.EchoReply) throw new InvalidOperationException("Удалённый компьютер ответил не по протоколу");
-                return new Reached { Stream = ps, Id = id, RoundTrip = (int)clock.ElapsedMilliseconds };
+                return new Reached { Stream = ps, RoundTrip = (int)clock.ElapsedMilliseconds };
             }
             catch
             {

@@ -20,10 +20,6 @@ namespace RaldeVia
     internal sealed class HelperServer : IDisposable
     {
         private const int Instances = 8;
-        /// <summary>
-        /// A request body is at most a MaxInputs input list (4 + 64 x 17 bytes) or 16 bytes of capture.
-        /// </summary>
-        private const int MaxRequest = 4096;
         private const uint GENERIC_ALL = 0x10000000;
         private const int UOI_NAME = 2;
 
@@ -54,7 +50,8 @@ namespace RaldeVia
 
         private readonly Thread _listener;
         private volatile bool _stopped;
-        private NamedPipeServerStream _waiting;
+        private NamedPipeServerStream _waiting;   // под _lock
+        private readonly object _lock = new object();
 
         private HelperServer()
         {
@@ -76,7 +73,7 @@ namespace RaldeVia
             ServiceLog.Write("helper", "служба завершилась, помощник тоже");
         }
 
-        /// Слушать трубу в этом процессе (роль помощника, тесты)
+        /// Слушать трубу в этом процессе, пока не вызван Dispose
         public static HelperServer Start() { return new HelperServer(); }
 
         public void Dispose()
@@ -84,7 +81,7 @@ namespace RaldeVia
             _stopped = true;
             // Disposing the waiting instance ends its WaitForConnection with ObjectDisposedException.
             NamedPipeServerStream waiting;
-            lock (this) waiting = _waiting;
+            lock (_lock) waiting = _waiting;
             if (waiting != null) waiting.Dispose();
             _listener.Join(2000);
         }
@@ -97,13 +94,13 @@ namespace RaldeVia
                 try
                 {
                     pipe = Create();
-                    lock (this)
+                    lock (_lock)
                     {
                         if (_stopped) { pipe.Dispose(); return; }
                         _waiting = pipe;
                     }
                     pipe.WaitForConnection();
-                    lock (this) _waiting = null;
+                    lock (_lock) _waiting = null;
                 }
                 catch (Exception ex)
                 {
@@ -152,7 +149,7 @@ namespace RaldeVia
                     {
                         byte op = reader.ReadByte();
                         int length = reader.ReadInt32();
-                        if (length < 0 || length > MaxRequest)
+                        if (length < 0)
                             return;
                         byte[] body = reader.ReadBytes(length);
                         if (body.Length != length)

@@ -12,7 +12,6 @@ namespace RaldeVia
     /// </summary>
     internal static class ServiceLog
     {
-        private const long MaxSize = 1024 * 1024;   // дальше старое уходит в service.log.old
         private static readonly object Sync = new object();
 
         public static void Write(string who, string text)
@@ -23,12 +22,6 @@ namespace RaldeVia
                 {
                     string path = SecureDesktop.LogPath;
                     Directory.CreateDirectory(Path.GetDirectoryName(path));
-                    var info = new FileInfo(path);
-                    if (info.Exists && info.Length > MaxSize)
-                    {
-                        File.Delete(path + ".old");
-                        File.Move(path, path + ".old");
-                    }
                     using (var stream = new FileStream(path, FileMode.Append, FileAccess.Write, FileShare.ReadWrite | FileShare.Delete))
                     // UTF-8 with a BOM at the start of a new file, so notepad shows the Russian text right.
                     using (var writer = new StreamWriter(stream, Encoding.UTF8))

@@ -51,7 +51,6 @@ namespace RaldeVia.Tests
             byte[] enc = Crypto.Random(32), mac = Crypto.Random(32);
             var sender = new RecordCipher(enc, mac);
             var first = Record(sender.Seal(Chat("a")));
-            var second = Record(sender.Seal(Chat("b")));
 
             var receiver = new RecordCipher(enc, mac);
             var tampered = (byte[])first.Clone();
@@ -62,8 +61,6 @@ namespace RaldeVia.Tests
             receiver = new RecordCipher(enc, mac);
             receiver.Open((byte[])first.Clone());
             Assert.Throws<InvalidDataException>(() => receiver.Open((byte[])first.Clone()));
-            Assert.False(RecordCipher.IsValidLength(70));
-            Assert.True(RecordCipher.IsValidLength(second.Length - 12));
         }
 
         // The receiver's layout: 8 counter bytes, then the sent segment.

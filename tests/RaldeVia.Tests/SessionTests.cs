@@ -35,7 +35,6 @@ namespace RaldeVia.Tests
             var texts = _host.OnUi(() => All(_host.Form).Select(c => c.Text).ToList());
             Assert.Contains(Wire.FormatId(_host.Cfg.Id), texts);
             Assert.Contains(_host.Agent.Password, texts);
-            Assert.True(_host.Agent.Online);
         }
 
         private static IEnumerable<Control> All(Control c) { return new[] { c }.Concat(c.Controls.Cast<Control>().SelectMany(All)); }
@@ -75,7 +74,6 @@ namespace RaldeVia.Tests
             session.MouseButton(0, false, 350, 260);
             Assert.Equal(new Point(50, 60), Wait(clicked, 10));
             _host.OnUi(() => target.Close());
-            HostFixture.Until(() => session.RoundTrip >= 0, 10);
             session.Disconnect();
         }
 

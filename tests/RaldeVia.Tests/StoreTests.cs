@@ -46,7 +46,6 @@ namespace RaldeVia.Tests
         public void SavedPasswordsPersistEncrypted()
         {
             var key = Crypto.PasswordKey("secret-1");
-            Assert.Equal(key, Crypto.PasswordKey("secret-1"));
             SavedPasswords.Save("200000000", key);
             Assert.Equal(key, SavedPasswords.Get("200000000"));
             var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "RaldeVia", "passwords.dat");

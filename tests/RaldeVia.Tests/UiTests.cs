@@ -9,7 +9,7 @@ using Xunit;
 
 namespace RaldeVia.Tests
 {
-    /// <summary>The jobs as the windows run them: connect dialog, session tabs, settings, about, theme.</summary>
+    /// <summary>The jobs as the windows run them: connect dialog, session tabs, settings, about.</summary>
     [Collection("host")]
     public class UiTests
     {
@@ -94,37 +94,38 @@ namespace RaldeVia.Tests
             finally { _host.Agent.SessionStarted -= onStart; }
         }
 
-        [Fact]
-        public void SettingsPermanentPasswordIsAcceptedByTheHost()
+        // The Settings window as a user saves it: permanent password, theme and autostart.
+        private void SaveSettings(bool permanent, string theme, bool autostart)
         {
             _host.OnUi(() =>
             {
                 var f = new SettingsForm(_host.Cfg);
-                Field<CheckBox>(f, "_usePermanent").Checked = true;
-                Field<TextBox>(f, "_perm1").Text = Field<TextBox>(f, "_perm2").Text = "постоянный пароль";
+                f.Show();
+                Field<CheckBox>(f, "_usePermanent").Checked = permanent;
+                Field<TextBox>(f, "_perm1").Text = Field<TextBox>(f, "_perm2").Text = permanent ? "постоянный пароль" : "";
+                f.Controls.OfType<FlatButton>().Single(b => b.Text == theme).PerformClick();
+                Field<CheckBox>(f, "_autostart").Checked = autostart;
                 typeof(SettingsForm).GetMethod("Save", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(f, null);
-                f.Dispose();
+                f.Close();
             });
-            try
-            {
-                ViewerSession.ConnectAsync(ViewerConfig(), _host.Cfg.Id, Crypto.PasswordKey("постоянный пароль"), null).Result.Disconnect();
-            }
-            finally { _host.Cfg.SetPermanentPassword(null); }
-            Assert.Throws<AggregateException>(() => ViewerSession.ConnectAsync(ViewerConfig(), _host.Cfg.Id, Crypto.PasswordKey("постоянный пароль"), null).Result);
         }
 
         [Fact]
-        public void ThemeSwitchRestylesOpenWindows()
+        public void SettingsPermanentPasswordThemeAndAutostart()
         {
             var light = _host.OnUi(() => _host.Form.BackColor);
-            _host.OnUi(() => Theme.SetMode(ThemeMode.Dark));
+            SaveSettings(true, "Тёмная", true);
             try
             {
                 Assert.NotEqual(light, _host.OnUi(() => _host.Form.BackColor));
                 Assert.Equal(Theme.Background, _host.OnUi(() => _host.Form.BackColor));
+                Assert.True(Autostart.IsRegistered());
+                ViewerSession.ConnectAsync(ViewerConfig(), _host.Cfg.Id, Crypto.PasswordKey("постоянный пароль"), null).Result.Disconnect();
             }
-            finally { _host.OnUi(() => Theme.SetMode(ThemeMode.Light)); }
+            finally { SaveSettings(false, "Светлая", false); }
             Assert.Equal(light, _host.OnUi(() => _host.Form.BackColor));
+            Assert.False(Autostart.IsRegistered());
+            Assert.Throws<AggregateException>(() => ViewerSession.ConnectAsync(ViewerConfig(), _host.Cfg.Id, Crypto.PasswordKey("постоянный пароль"), null).Result);
         }
 
         [Fact]
