@@ -44,7 +44,7 @@ namespace RaldeVia {
         tcp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.KeepAlive, true);
 
         string pin = (serverPin ?? "").Replace(":", "").Replace(" ", "").ToUpperInvariant();
-        var ssl = new SslStream(tcp.GetStream(), false, (s, cert, chain, errors) => CheckPin(cert, pin));
+        var ssl = new SslStream(tcp.GetStream(), false, (s, cert, chain, errors) => CheckPin(cert, errors, pin));
         var auth = ssl.AuthenticateAsClientAsync(host, null, SslProtocols.Tls12, false);
         if (await Task.WhenAny(auth, Task.Delay(10000)).ConfigureAwait(false) != auth)
           throw new TimeoutException("Нет ответа при установке защищённого соединения");
@@ -56,10 +56,10 @@ namespace RaldeVia {
       }
     }
 
-    private static bool CheckPin(X509Certificate cert, string pin) {
+    private static bool CheckPin(X509Certificate cert, SslPolicyErrors errors, string pin) {
       if (cert == null) return false;
-      // Если отпечаток в настройках не задан — для первого входа достаточно TLS-шифрования.
-      if (pin.Length == 0) return true;
+      // Если отпечаток в настройках не задан — сертификат проверяется обычной цепочкой доверия.
+      if (pin.Length == 0) return errors == SslPolicyErrors.None;
       using (var sha = SHA256.Create()) {
         string fp = BitConverter.ToString(sha.ComputeHash(cert.GetRawCertData())).Replace("-", "");
         return string.Equals(fp, pin, StringComparison.OrdinalIgnoreCase);

@@ -114,6 +114,7 @@ namespace RaldeVia
                 area.Y = Bounds.Height / 2f + s.Height * 0.6f;
                 using (SolidBrush dim = new SolidBrush(Color.FromArgb(170, 175, 185)))
                     g.DrawString(hint, s, dim, area, center);
+                center.Dispose();
             }
             return Process(forceFull, quality);
         }

@@ -19,6 +19,8 @@ namespace RaldeVia
         private bool _chatCollapsed;
         public event Action<string> ChatSend;
         private readonly ToolTip _tips = new ToolTip();
+        // One font for every row: a rebuild disposes the labels but not their font.
+        private readonly Font _nameFont = new Font("Segoe UI Semibold", 9.5f);
 
         public SessionBarForm()
         {
@@ -53,7 +55,7 @@ namespace RaldeVia
             {
                 var who = new Label
                 {
-                    Text = r.Name, Font = new Font("Segoe UI Semibold", 9.5f),
+                    Text = r.Name, Font = _nameFont,
                     AutoEllipsis = true, UseMnemonic = false, AutoSize = false,
                     Location = new Point(46, r.Note == null ? y + 10 : y + 2), Size = new Size(124, 20),
                 };

@@ -55,7 +55,7 @@ namespace RaldeVia
             }
             if (pcbRead != IntPtr.Zero)
                 Marshal.WriteInt32(pcbRead, got);
-            if (got < cb) CloseFile();                      // last byte read: let go for the destination
+            if (got < cb || _pos >= size) CloseFile();      // last byte read: let go for the destination
         }
 
         public void Seek(long offset, int origin, IntPtr newPosition)

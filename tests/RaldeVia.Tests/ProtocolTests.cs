@@ -43,6 +43,11 @@ namespace RaldeVia.Tests
             a.Post(PacketWriter.Empty(Msg.FrameAck));
             Assert.Equal("один", (await b.ReceiveAsync(TimeSpan.FromSeconds(5))).Reader().ReadString());
             Assert.Equal(Msg.FrameAck, (await b.ReceiveAsync(TimeSpan.FromSeconds(5))).Type);
+
+            // The link is gone under a SendAsync: it fails instead of waiting for ever.
+            a.BaseStream.Dispose();
+            var lost = a.SendAsync(Chat("потеряно"));
+            Assert.Throws<AggregateException>(() => lost.Wait(5000));
         }
 
         [Fact]

@@ -86,6 +86,12 @@ namespace RaldeVia.Tests
 
             var unknown = Assert.Throws<AggregateException>(() => ViewerSession.ReachAsync(_host.Cfg, "999999999").Result).InnerException;
             Assert.Equal("Компьютер с таким ID не в сети", RelayConnector.Describe(unknown));
+
+            // With no pin in the settings the relay's self-signed certificate is not trusted.
+            var noPin = Config.Load();
+            typeof(Config).GetProperty("ServerPin").SetValue(noPin, "");
+            var forged = Assert.Throws<AggregateException>(() => ViewerSession.ReachAsync(noPin, _host.Cfg.Id).Result).InnerException;
+            Assert.Equal("не удалось проверить подлинность сервера", RelayConnector.Describe(forged));
         }
 
         [Fact]

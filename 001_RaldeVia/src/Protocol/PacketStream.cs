@@ -145,11 +145,12 @@ namespace RaldeVia.Protocol
 
         private async Task PumpAsync()
         {
+            // Kept outside the loop so a failed write can fail the SendAsync that waits on it.
+            Item item = null;
             try
             {
                 while (true)
                 {
-                    Item item;
                     // The ordinary queue is checked first on every pass, so a Post that arrives
                     // during a bulk write goes out next.
                     if (_queue.TryDequeue(out item) || _bulk.TryDequeue(out item))
@@ -185,7 +186,9 @@ namespace RaldeVia.Protocol
             }
             catch (Exception ex)
             {
-                // A write failure closes the channel and raises Faulted once.
+                // A write failure fails the item being written, closes the channel and raises
+                // Faulted once.
+                if (item != null && item.Done != null) item.Done.TrySetException(ex);
                 Fail(ex);
             }
         }
