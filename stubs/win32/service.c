@@ -1,6 +1,6 @@
 /*
  * service.c - stand-in for the desktop functions of user32 that RaldeVia's helper calls
- * (002_RaldeVia/src/HelperServer.cs): OpenInputDesktop, GetUserObjectInformationW,
+ * (src/HelperServer.cs): OpenInputDesktop, GetUserObjectInformationW,
  * SetThreadDesktop, CloseDesktop. NOT part of the product; built into the same library as
  * win32.c (see Makefile).
  *

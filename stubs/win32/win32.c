@@ -2,7 +2,7 @@
  * win32.c - a stand-in for the Windows API that RaldeVia calls, so that the program runs under
  * Mono on Linux (X11, e.g. Xvfb). It is NOT part of the product: the Windows build uses the real
  * user32, gdi32, shell32, dwmapi, kernel32, advapi32 and ole32. Mono maps those library names to
- * this library through the <dllmap os="!windows"> entries in 001_RaldeVia/App.config.
+ * this library through the <dllmap os="!windows"> entries in App.config.
  *
  * Only the functions that the program imports are here, under their Windows export names
  * (an Ansi import such as SendMessage resolves to SendMessageA, a CharSet.Unicode one to ...W).

@@ -1,7 +1,3 @@
-using System.ServiceProcess;
-using System.Windows.Forms;
-using RaldeVia.Protocol;
-
 namespace RaldeVia
 {
     internal enum ThemeMode { System, Light, Dark }

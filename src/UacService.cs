@@ -10,7 +10,7 @@ namespace RaldeVia
 {
     /// <summary>
     /// Служба RaldeVia для окна UAC, экрана блокировки и Ctrl+Alt+Del: установка при запуске с правами
-    /// администратора, удаление, версия файла и запуск ролей службы и помощника (002_RaldeVia).
+    /// администратора, удаление, версия файла и запуск ролей службы и помощника (UacServiceHost, HelperServer).
     /// </summary>
     internal static class UacService
     {
