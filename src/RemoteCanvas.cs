@@ -170,22 +170,22 @@ namespace RaldeVia
                 // Смещение в половину пикселя заставляет GDI+ брать пиксели по центрам.
                 g.PixelOffsetMode = PixelOffsetMode.Half;
 
-                // src is the part of the clip that lies on the image, in control pixels. The lines
+                // area is the part of the clip that lies on the image, in control pixels. The lines
                 // below map it back into frame pixels.
-                Rectangle src = Rectangle.Intersect(e.ClipRectangle, dest);
-                if (src.IsEmpty) return;
+                Rectangle area = Rectangle.Intersect(e.ClipRectangle, dest);
+                if (area.IsEmpty) return;
 
-                // dest is non-empty here, because an empty dest makes src empty and returns above.
+                // dest is non-empty here, because an empty dest makes area empty and returns above.
                 // For example, a 1920 frame in a 960 dest gives sx = 2, so a clip starting 100 px
                 // into dest reads from frame x = 200.
                 double sx = (double)_fb.Width / dest.Width;
                 double sy = (double)_fb.Height / dest.Height;
-                RectangleF from = new RectangleF((float)((src.X - dest.X) * sx), (float)((src.Y - dest.Y) * sy),
-                                                 (float)(src.Width * sx), (float)(src.Height * sy));
+                RectangleF from = new RectangleF((float)((area.X - dest.X) * sx), (float)((area.Y - dest.Y) * sy),
+                                                 (float)(area.Width * sx), (float)(area.Height * sy));
                 using (ImageAttributes ia = new ImageAttributes())
                 {
                     ia.SetWrapMode(WrapMode.TileFlipXY);   // без wrap крайняя строка может тянуться за край
-                    g.DrawImage(_fb, src, from.X, from.Y, from.Width, from.Height, GraphicsUnit.Pixel, ia);
+                    g.DrawImage(_fb, area, from.X, from.Y, from.Width, from.Height, GraphicsUnit.Pixel, ia);
                 }
             }
         }

@@ -177,10 +177,10 @@ namespace RaldeVia
                 // The cursor is moved to the drop point first so that the host receives the files
                 // at the place where they were dropped.
                 _session.MouseMove(x, y);
-                // Purpose 2 marks a drag-and-drop; purpose 1 is used for files copied to the
+                // PurposeDrop marks a drag-and-drop; PurposeClipboard is used for files copied to the
                 // clipboard, and only those offers are turned into a virtual clipboard on the
                 // receiving side.
-                _session.Files.Send(files, 2, x, y);
+                _session.Files.Send(files, FileTransfer.PurposeDrop, x, y);
             };
             _transferHide.Tick += (s, e) => { _transferHide.Stop(); _transfer.Text = ""; _transferBar.Visible = false; };
             // The first thumbnail is taken 3 seconds after start, and later ones every 30 seconds.
@@ -193,9 +193,9 @@ namespace RaldeVia
                 ShowTransfer(text, true);
             });
             _session.Files.Offered += inc => {
-                // Only clipboard file offers (purpose 1) are placed on the local clipboard; other
+                // Only clipboard file offers (PurposeClipboard) are placed on the local clipboard; other
                 // offers are left to the file transfer itself.
-                if (inc.Purpose == 1)
+                if (inc.Purpose == FileTransfer.PurposeClipboard)
                     HostSession.SetVirtualClipboard(_session.Files, inc, _clipboard);
             };
             _session.Frame += _canvas.ApplyFrame;
@@ -227,7 +227,7 @@ namespace RaldeVia
                 // Only the visible tab forwards local clipboard changes, so one copy is not sent
                 // to every open session.
                 if (!IsActive) return;
-                if (data.Files != null) _session.Files.Send(data.Files, 1, 0, 0);
+                if (data.Files != null) _session.Files.Send(data.Files, FileTransfer.PurposeClipboard, 0, 0);
                 else _session.SendClipboard(data);
             };
             _clipboard.Changed += _onLocalClip;
@@ -248,13 +248,13 @@ namespace RaldeVia
 
         private void UpdateNet()
         {
-            long now = _session.ReceivedBytes;
+            long received = _session.ReceivedBytes;
             int t = Environment.TickCount;
             // Bytes per second since the last tick; Math.Max(1, …) avoids division by zero when
             // two ticks land in the same millisecond. Example: 500000 bytes over 1000 ms gives
             // 500000 B/s.
-            double rate = (now - _netBytes) * 1000.0 / Math.Max(1, t - _netAt);
-            _netBytes = now;
+            double rate = (received - _netBytes) * 1000.0 / Math.Max(1, t - _netAt);
+            _netBytes = received;
             _netAt = t;
             // With equal weights, a jump from 0 to 1000 B/s shows as 500, then 750, then 875 on
             // later ticks.
@@ -420,7 +420,7 @@ namespace RaldeVia
             _filling = false;
         }
 
-        /// <summary>Подстроить масштаб переключателем «Вписать»: вписывать в окно или показывать 100% со прокруткой.</summary>
+        /// <summary>Подстроить масштаб переключателем «Вписать»: вписывать в окно или показывать 100% с прокруткой.</summary>
         private void ApplyScaleMode()
         {
             _canvas.FitToWindow = _fit.Checked;
@@ -463,7 +463,7 @@ namespace RaldeVia
             // without a handle BeginInvoke would throw, and the catch covers a handle destroyed
             // between the check and the call.
             if (IsDisposed || !IsHandleCreated) return;
-            try { BeginInvoke((Delegate)a); } catch (InvalidOperationException) { }
+            try { BeginInvoke(a); } catch (InvalidOperationException) { }
         }
 
         protected override void Dispose(bool disposing)

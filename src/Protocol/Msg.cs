@@ -7,20 +7,19 @@ namespace RaldeVia.Protocol
     /// </summary>
     public enum Msg : byte
     {
+        // These values are the type byte in every frame header, so changing one breaks talking to
+        // existing peers. The gaps between groups leave room to add new types.
+
         // --- Registration and connection ---
         HostRegister = 1,
-        /// <summary>
-        /// These values are the type byte in every frame header, so changing one breaks talking to
-        /// existing peers. The gaps between groups leave room to add new types.
-        /// </summary>
         RegisterResult = 2,
         ViewerConnect = 3,
         ConnectResult = 4,
         IncomingSession = 5,
         HostSessionJoin = 6,
         Ping = 7,
-        // --- Server list and updates ---
         Pong = 8,
+        // --- Server list and updates ---
         ServerList = 9,
         UpdateCheck = 10,
         UpdateInfo = 11,
@@ -61,9 +60,7 @@ namespace RaldeVia.Protocol
         FileAck = 57,
         // --- Session control ---
         Bye = 60,
-        /// <summary>
-        /// KeepAlive, Echo and Chat keep their numbers for the same reason.
-        /// </summary>
+        // KeepAlive, Echo and Chat keep their numbers for the same reason.
         KeepAlive = 61,
         Echo = 62,
         EchoReply = 63,

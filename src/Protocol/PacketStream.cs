@@ -12,7 +12,7 @@ namespace RaldeVia.Protocol
     /// Design: all sending goes through one pump that processes packets one at a time,
     /// so a frame is never interleaved with a keystroke or an ACK. Post() is non-blocking:
     /// the caller places a packet in the queue and the pump writes it to the stream.
-    /// A slow channel does not block anything - the coalescers see QueuedBytes and skip
+    /// A slow channel does not block anything - the frame senders see QueuedBytes and skip
     /// unnecessary frames.
     /// </summary>
     public sealed class PacketStream : IDisposable
@@ -33,7 +33,7 @@ namespace RaldeVia.Protocol
         /// This header buffer is reused by every receive, so only one ReceiveAsync may run at a
         /// time.
         /// </summary>
-        private readonly byte[] _header = new byte[5];
+        private readonly byte[] _header = new byte[Wire.HeaderSize];
         /// <summary>
         /// Set by EnableEncryption on another thread and read by the pump and by receive, hence
         /// volatile.
@@ -200,7 +200,7 @@ namespace RaldeVia.Protocol
             {
                 return await ReceiveEncryptedAsync(cipher, ct).ConfigureAwait(false);
             }
-            await ReadExactAsync(_header, 0, 5, ct).ConfigureAwait(false);
+            await ReadExactAsync(_header, 0, Wire.HeaderSize, ct).ConfigureAwait(false);
             // Plain frame: a type byte, then an int32 little-endian body length. For example,
             // bytes 0x20 0x05 0x00 0x00 0x00 mean type 32 with a 5-byte body.
             int len = _header[1] | (_header[2] << 8) | (_header[3] << 16) | (_header[4] << 24);
@@ -223,7 +223,7 @@ namespace RaldeVia.Protocol
             // Layout is 8 counter bytes, 4 length bytes, then the len bytes from offset 12.
             var rec = new byte[RecordCipher.SeqSize + 4 + len];
             // The length goes after the 8 counter bytes; Open fills those from its own count.
-            Buffer.BlockCopy(_header, 0, rec, 8, 4);
+            Buffer.BlockCopy(_header, 0, rec, RecordCipher.SeqSize, 4);
             await ReadExactAsync(rec, 12, len, ct).ConfigureAwait(false);
             var plain = cipher.Open(rec);
             // The decrypted content is itself a plain frame, and its inner length must match
@@ -232,7 +232,7 @@ namespace RaldeVia.Protocol
             int payloadLen = plain[1] | (plain[2] << 8) | (plain[3] << 16) | (plain[4] << 24);
             if (payloadLen != plain.Length - Wire.HeaderSize) throw new InvalidDataException("Неверный пакет");
             var data = new byte[payloadLen];
-            Buffer.BlockCopy(plain, 5, data, 0, payloadLen);
+            Buffer.BlockCopy(plain, Wire.HeaderSize, data, 0, payloadLen);
             return new Packet((Msg)plain[0], data);
         }
 
