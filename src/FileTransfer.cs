@@ -201,7 +201,7 @@ internal sealed class FileTransfer : IDisposable
             // Bytes are counted in flight even when the wait ended by cancellation or closure;
             // Push checks both right after and stops, and the next Push resets the counters.
             _inFlightBytes += size;
-            _inFlight.Enqueue(new Sent { Ticks = System.Diagnostics.Stopwatch.GetTimestamp(), Size = size });
+            _inFlight.Enqueue(new Sent { Ticks = Stopwatch.GetTimestamp(), Size = size });
         }
     }
 
@@ -216,7 +216,7 @@ internal sealed class FileTransfer : IDisposable
             _inFlightBytes -= sent.Size;
             // Round trip in milliseconds from Stopwatch ticks; e.g. 30 000 ticks at a frequency of
             // 10 000 000 gives 3 ms.
-            var rtt = (System.Diagnostics.Stopwatch.GetTimestamp() - sent.Ticks) * 1000.0 / System.Diagnostics.Stopwatch.Frequency;
+            var rtt = (Stopwatch.GetTimestamp() - sent.Ticks) * 1000.0 / Stopwatch.Frequency;
             if (rtt < _minRtt) _minRtt = rtt;
             // Queueing delay is the excess over the smallest RTT seen so far. With a minimum of 20
             // ms and a sample of 95 ms, qDelay is 75 ms, above QueueHighMs, so the window shrinks

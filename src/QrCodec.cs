@@ -137,7 +137,7 @@ namespace RaldeVia
                                 {
                                     if (HandlePossibleCenter(stateCount, i, j))
                                     {
-                                        iSkip = CenterQuorum;
+                                        iSkip = 2;
                                         if (_hasSkipped) done = HaveMultiplyConfirmedCenters();
                                         else
                                         {
@@ -197,8 +197,8 @@ namespace RaldeVia
                 if (total < 7) return false;
                 // Looser than the straight test because diagonal runs are stretched and jagged.
                 // Each run may be off by three quarters of a module instead of half.
-                float unit = total / 7f, halfMax = unit / 1.333f;
-                return Math.Abs(unit - s[0]) < halfMax && Math.Abs(unit - s[1]) < halfMax && Math.Abs(3 * unit - s[2]) < 3 * halfMax && Math.Abs(unit - s[3]) < halfMax && Math.Abs(unit - s[4]) < halfMax;
+                float unit = total / 7f, tolerance = unit / 1.333f;
+                return Math.Abs(unit - s[0]) < tolerance && Math.Abs(unit - s[1]) < tolerance && Math.Abs(3 * unit - s[2]) < 3 * tolerance && Math.Abs(unit - s[3]) < tolerance && Math.Abs(unit - s[4]) < tolerance;
             }
             private int[] Cross() { Array.Clear(_cross, 0, 5); return _cross; }
             /// <summary>
@@ -316,7 +316,7 @@ namespace RaldeVia
                 Finder first = null;
                 foreach (var center in _centers)
                 {
-                    if (center.Count >= 2)
+                    if (center.Count >= CenterQuorum)
                     {
                         if (first == null) first = center;
                         else
@@ -339,7 +339,7 @@ namespace RaldeVia
                 float totalModuleSize = 0;
                 foreach (var center in _centers)
                 {
-                    if (center.Count >= 2) { confirmed++; totalModuleSize += center.ModuleSize; }
+                    if (center.Count >= CenterQuorum) { confirmed++; totalModuleSize += center.ModuleSize; }
                 }
                 if (confirmed < 3) return false;
                 float average = totalModuleSize / _centers.Count;
@@ -357,7 +357,7 @@ namespace RaldeVia
             /// </summary>
             private Finder[] SelectBestPatterns()
             {
-                _centers.RemoveAll(c => c.Count < 2);
+                _centers.RemoveAll(c => c.Count < CenterQuorum);
                 if (_centers.Count < 3) return null;
                 _centers.Sort((a, b) => a.ModuleSize.CompareTo(b.ModuleSize));
                 double best = double.MaxValue;
@@ -502,7 +502,7 @@ namespace RaldeVia
             int subWidth = (width + Block - 1) / Block, subHeight = (height + Block - 1) / Block;
             // The last block column and row are shifted inward so they stay inside the image.
             int lastBlockX = width - Block, lastBlockY = height - Block;
-            var blackDepths = new int[subHeight, subWidth];
+            var blockThresholds = new int[subHeight, subWidth];
             for (int by = 0; by < subHeight; by++)
             {
                 int top = Math.Min(by * Block, lastBlockY);
@@ -527,11 +527,11 @@ namespace RaldeVia
                         {
                             // Weighted from blocks already computed (above, left twice,
                             // above-left), so blocks must be filled in row-major order.
-                            int neighbour = (blackDepths[by - 1, bx] + 2 * blackDepths[by, bx - 1] + blackDepths[by - 1, bx - 1]) >> 2;
+                            int neighbour = (blockThresholds[by - 1, bx] + 2 * blockThresholds[by, bx - 1] + blockThresholds[by - 1, bx - 1]) >> 2;
                             if (minimum < neighbour) threshold = neighbour;
                         }
                     }
-                    blackDepths[by, bx] = threshold;
+                    blockThresholds[by, bx] = threshold;
                 }
             }
             var image = new BlackImage(width, height);
@@ -543,7 +543,7 @@ namespace RaldeVia
                 for (int bx = 0; bx < subWidth; bx++)
                 {
                     int left = Math.Min(bx * Block, lastBlockX), blockX = Cap(bx, subWidth - 3), sum = 0;
-                    for (int dy = -2; dy <= 2; dy++) for (int dx = -2; dx <= 2; dx++) sum += blackDepths[blockY + dy, blockX + dx];
+                    for (int dy = -2; dy <= 2; dy++) for (int dx = -2; dx <= 2; dx++) sum += blockThresholds[blockY + dy, blockX + dx];
                     int threshold = sum / 25;
                     for (int row = 0; row < Block; row++)
                         for (int column = 0; column < Block; column++)
@@ -660,7 +660,7 @@ namespace RaldeVia
                         int rx = x - c;
                         if (IsFunction(rx, y)) continue;
                         value = Push(value, bits[rx, y] ^ Masked(mask, rx, y));
-                        if (++fill == Block) { codewords[count++] = value; value = fill = 0; }
+                        if (++fill == 8) { codewords[count++] = value; value = fill = 0; }
                     }
                 }
                 upward = !upward;
@@ -1036,24 +1036,24 @@ namespace RaldeVia
                 if (first < 0 || second < 0) throw new ArgumentException("Недопустимый знак для QR: " + text);
                 if (i + 1 < text.Length) data.Append(first * 45 + second, 11); else data.Append(first, 6);
             }
-            if (data.Count > DataCodewords[0] * 8) throw new ArgumentException("Текст не помещается в QR версии 1: " + text);
+            if (data.Count > DataCodewords[LevelM] * 8) throw new ArgumentException("Текст не помещается в QR версии 1: " + text);
             // The terminator is up to 4 zero bits, shortened if space runs out. Zero bits then
             // fill to a byte boundary because ToBytes drops a trailing partial byte.
-            data.Append(0, Math.Min(4, DataCodewords[0] * 8 - data.Count));
+            data.Append(0, Math.Min(4, DataCodewords[LevelM] * 8 - data.Count));
             while (data.Count % 8 != 0) data.Append(0, 1);
             var codewords = new List<byte>(data.ToBytes());
             // Remaining data codewords alternate between the two standard pad bytes.
-            for (int pad = 0; codewords.Count < DataCodewords[0]; pad++) codewords.Add(pad % 2 == 0 ? (byte)0xec : (byte)0x11);
-            var k = new byte[TotalCodewords];
-            codewords.CopyTo(k, 0);
+            for (int pad = 0; codewords.Count < DataCodewords[LevelM]; pad++) codewords.Add(pad % 2 == 0 ? (byte)0xec : (byte)0x11);
+            var allCodewords = new byte[TotalCodewords];
+            codewords.CopyTo(allCodewords, 0);
             var ec = Gf.Remainder(codewords.ToArray(), TotalCodewords - codewords.Count);
-            Array.Copy(ec, 0, k, codewords.Count, ec.Length);
+            Array.Copy(ec, 0, allCodewords, codewords.Count, ec.Length);
             int[,] best = null; int bestPenalty = int.MaxValue;
             // Builds all eight masks and keeps the lowest penalty. On a tie, the lower mask number
             // wins.
             for (int mask = 0; mask < 8; mask++)
             {
-                var candidate = Build(k, LevelM, mask);
+                var candidate = Build(allCodewords, LevelM, mask);
                 int penalty = Penalty(candidate);
                 if (penalty < bestPenalty) { bestPenalty = penalty; best = candidate; }
             }

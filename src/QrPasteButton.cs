@@ -103,7 +103,7 @@ internal sealed class QrPasteButton : Control
         var left = (Width - size) / 2;
         var top = (Height - size) / 2;
         var eye = 6 * f;
-        var stroke = 1.5f * f;
+        var radius = 1.5f * f;
         using var pen = new Pen(color, 1.4f * f);
         using var fill = new SolidBrush(color);
         foreach (var corner in new[]
@@ -111,7 +111,7 @@ internal sealed class QrPasteButton : Control
             new PointF(left, top), new PointF(left + size - eye, top), new PointF(left, top + size - eye)
         })
         {
-            using var path = Theme.Rounded(new RectangleF(corner.X, corner.Y, eye, eye), stroke);
+            using var path = Theme.Rounded(new RectangleF(corner.X, corner.Y, eye, eye), radius);
             g.DrawPath(pen, path);
             g.FillRectangle(fill, corner.X + eye / 2 - f, corner.Y + eye / 2 - f, 2 * f, 2 * f);
         }

@@ -40,7 +40,7 @@ namespace RaldeVia
                 // The read is capped at what has arrived so far. For example, with _pos 1000,
                 // avail 1500 and cb 4096, at most 500 bytes are read on this pass.
                 long avail = _inc.WaitForData(_index, _pos);
-                if (avail <= _pos) break;                   // gone, or the paste was cancelled
+                if (avail <= _pos) break;                   // the whole file has been read
                 if (_file == null)
                     _file = new FileStream(_inc.PathOf(_index), FileMode.Open, FileAccess.Read,
                                            FileShare.ReadWrite | FileShare.Delete);
