@@ -111,8 +111,7 @@ namespace RaldeVia
                     Thread.Sleep(1000);
                     continue;
                 }
-                var connected = pipe;
-                new Thread(() => Serve(connected)) { IsBackground = true, Name = "helper client" }.Start();
+                new Thread(() => Serve(pipe)) { IsBackground = true, Name = "helper client" }.Start();
             }
         }
 

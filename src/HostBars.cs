@@ -61,16 +61,14 @@ namespace RaldeVia
                 return;
             }
             var rows = new List<SessionBarForm.Row>();
-            foreach (var entry in _entries)
+            foreach (var e in _entries)
             {
-                // Copied into a local so each row's click lambda captures its own entry.
-                var e = entry;
                 var who = string.IsNullOrEmpty(e.Name) ? "Оператор" : e.Name;
                 if (e.Session != null)
                     rows.Add(new SessionBarForm.Row
                     {
                         Name = who, Button = "Отключить",
-                        Click = () => System.Threading.Tasks.Task.Run((Action)e.Session.Disconnect),
+                        Click = () => System.Threading.Tasks.Task.Run(e.Session.Disconnect),
                     });
                 else
                     rows.Add(new SessionBarForm.Row
