@@ -202,7 +202,7 @@ namespace RaldeVia
         {
             // Only the exact "wrong password" reply erases the saved password; any other refusal
             // keeps it and shows the host's text as is.
-            if (ex.Message != "Неверный пароль") return ex.Message;  // иные отказы — строки хоста как есть
+            if (ex.Message != SavedPasswords.WrongPassword) return ex.Message;
             SavedPasswords.Forget(id);
             return "Сохранённый пароль не подошёл — возможно, его сменили. Введите пароль заново.";
         }

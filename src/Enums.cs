@@ -5,9 +5,7 @@ namespace RaldeVia
     /// <summary>Состояние установки обслуживающей службы.</summary>
     internal enum ServiceState : byte
     {
-        /// <summary>
-        /// Values are 0 to 3 in declaration order, so inserting a member shifts the ones after it.
-        /// </summary>
+        // Values are 0 to 3 in declaration order, so inserting a member shifts the ones after it.
         NotInstalled,   // файла нет
         Stopped,        // есть, не запущена
         NoHelper,       // запущена, но не отвечает
