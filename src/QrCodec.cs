@@ -116,9 +116,8 @@ namespace RaldeVia
             public Finder[] Find()
             {
                 int maxI = _image.Height, maxJ = _image.Width, iSkip = MinSkip;
-                bool done = false;
                 int[] stateCount = new int[5];
-                for (int i = iSkip - 1; i < maxI && !done; i += iSkip)
+                for (int i = iSkip - 1; i < maxI; i += iSkip)
                 {
                     Array.Clear(stateCount, 0, 5);
                     int currentState = 0;
@@ -138,8 +137,7 @@ namespace RaldeVia
                                     if (HandlePossibleCenter(stateCount, i, j))
                                     {
                                         iSkip = 2;
-                                        if (_hasSkipped) done = HaveMultiplyConfirmedCenters();
-                                        else
+                                        if (!_hasSkipped)
                                         {
                                             int rowSkip = FindRowSkip();
                                             // Once two confirmed centres are known, the third lies
@@ -161,10 +159,7 @@ namespace RaldeVia
                     // A pattern can also end at the right edge of the image without a closing
                     // light pixel.
                     if (FoundPatternCross(stateCount) && HandlePossibleCenter(stateCount, i, maxJ))
-                    {
                         iSkip = stateCount[0];
-                        if (_hasSkipped) done = HaveMultiplyConfirmedCenters();
-                    }
                 }
                 Finder[] best = SelectBestPatterns();
                 return best == null ? null : Order(best);
@@ -327,25 +322,6 @@ namespace RaldeVia
                     }
                 }
                 return 0;
-            }
-
-            /// <summary>
-            /// Stops the scan early only once three centres are confirmed and their module sizes
-            /// spread by at most 5 percent of the summed size.
-            /// </summary>
-            private bool HaveMultiplyConfirmedCenters()
-            {
-                int confirmed = 0;
-                float totalModuleSize = 0;
-                foreach (var center in _centers)
-                {
-                    if (center.Count >= CenterQuorum) { confirmed++; totalModuleSize += center.ModuleSize; }
-                }
-                if (confirmed < 3) return false;
-                float average = totalModuleSize / _centers.Count;
-                float totalDeviation = 0;
-                foreach (var center in _centers) totalDeviation += Math.Abs(center.ModuleSize - average);
-                return totalDeviation <= 0.05f * totalModuleSize;
             }
 
             /// <summary>

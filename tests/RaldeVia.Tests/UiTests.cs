@@ -32,18 +32,29 @@ namespace RaldeVia.Tests
         [Fact]
         public void WindowQrCodeIsRecognized()
         {
-            var found = _host.OnUi(() =>
+            QrCode.Found Read(QrBox box)
             {
-                var box = Field<QrBox>(_host.Form, "_qr");
                 using (var bmp = new Bitmap(box.Width + 40, box.Height + 40))
                 {
                     using (var g = Graphics.FromImage(bmp)) g.Clear(Color.White);
                     box.DrawToBitmap(bmp, new Rectangle(20, 20, box.Width, box.Height));
                     return QrCode.Recognize(new QrCode.Clip(bmp));
                 }
-            });
+            }
+            var found = _host.OnUi(() => Read(Field<QrBox>(_host.Form, "_qr")));
             Assert.Equal(_host.Cfg.Id, found.Id);
             Assert.Equal(_host.Agent.Password, found.Password);
+            // A code whose data holds a finder-like run: the search must not stop before the real third finder.
+            var drawn = _host.OnUi(() =>
+            {
+                using (var box = new QrBox { Size = new Size(132, 132) })
+                {
+                    box.Set("113171346", "3GARZENS");
+                    return Read(box);
+                }
+            });
+            Assert.Equal("113171346", drawn?.Id);
+            Assert.Equal("3GARZENS", drawn.Password);
             Assert.Null(QrCode.Recognize(new QrCode.Clip(new Bitmap(200, 200))));
         }
 
